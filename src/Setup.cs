@@ -14,7 +14,8 @@ using System.Windows.Forms;
 /// </summary>
 internal static class Setup
 {
-    const string ManifestUrl = "https://updates.example/download/update.json";
+    static string ManifestUrl { get { return Environment.GetEnvironmentVariable("AHPRICE_MANIFEST_URL")
+        ?? "https://updates.example/download/update.json"; } }
     const string ZipName = "AHPrice.zip";
     const string PythonVersion = "3.15.0";
     const int UpdateFailed = 0;
@@ -70,6 +71,8 @@ internal static class Setup
         Console.Title = "AH Price";
         RelaunchIfStaged();
         var dir = AppDir();
+        OfferUpdate(Path.GetDirectoryName(dir), false);
+        RelaunchIfStaged();
         if (!StartServer(dir))
         {
             Console.WriteLine("Press Enter to close.");
