@@ -306,7 +306,7 @@ public class SetupTests : IDisposable
         var exe = InstallHelper("print('service ran')\n");
         using (var site = new Site())
         {
-            site.Files["/update.json"] = Encoding.UTF8.GetBytes("{\"tag\": \"v1.0.0\", \"zip_url\": \"" + site.Url + "AHPrice.zip\"}");
+            site.Manifest("{\"tag\": \"v1.0.0\", \"zip_url\": \"" + site.Url + "AHPrice.zip\"}");
             string output;
             Assert.Equal(0, RunHelper(exe, site.Url + "update.json", out output));
             Assert.DoesNotContain("Update check skipped", output);
