@@ -69,10 +69,9 @@ internal static class Setup
     static int RunHelper()
     {
         Console.Title = "AH Price";
+        OfferUpdate(Path.GetDirectoryName(AppDir()), false);
         RelaunchIfStaged();
         var dir = AppDir();
-        OfferUpdate(Path.GetDirectoryName(dir), false);
-        RelaunchIfStaged();
         if (!StartServer(dir))
         {
             Console.WriteLine("Press Enter to close.");
