@@ -480,12 +480,11 @@ internal static class Setup
                     "AH Price", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            var match = chosen;
             int index = -1;
             for (int i = 0; i < box.Items.Count; i++)
-                if (string.Equals(((GameItem)box.Items[i]).Folder, match, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(((GameItem)box.Items[i]).Folder, chosen, StringComparison.OrdinalIgnoreCase))
                     index = i;
-            if (index < 0) index = box.Items.Add(new GameItem(match));
+            if (index < 0) index = box.Items.Add(new GameItem(chosen));
             box.SelectedIndex = index;
         };
 
