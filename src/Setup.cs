@@ -742,7 +742,7 @@ internal static class Setup
         return process.ExitCode == 0;
     }
 
-    static string PythonOkPath()
+    static string FindPython()
     {
         if (Probe("py", "-3")) return "py";
         if (Probe("python", "")) return "python";
@@ -753,7 +753,7 @@ internal static class Setup
 
     static string EnsurePython(bool gui)
     {
-        var found = PythonOkPath();
+        var found = FindPython();
         if (found != null) return found;
 
         var arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") ?? "";
